@@ -502,7 +502,7 @@ namespace PastelV17Migration
                     WebClient wc = new WebClient();
                     try
                     {
-                        wc.OpenRead(URI);
+                        wc.OpenRead(URI).Close();
                         return "Yes";
                     }
                     catch (WebException ex)
@@ -544,7 +544,7 @@ namespace PastelV17Migration
             wc.UseDefaultCredentials = true;
             try
             {
-                wc.OpenRead(URI);
+                wc.OpenRead(URI).Close();
                 return "NoProxyAuthenticationRequired";
             }
             catch (WebException ex)
@@ -553,7 +553,7 @@ namespace PastelV17Migration
                 // server.
                 if (ex.Response == null)
                     return "ProxyNameResolutionFailure";
-                else
+                else using (ex.Response)
                 {
                     if (((HttpWebResponse)ex.Response).StatusCode.ToString().Equals("ProxyAuthenticationRequired"))
                         return "ProxyAuthenticationRequired";
@@ -767,7 +767,7 @@ namespace PastelV17Migration
                         innoClass.WriteCompanyFile(RegParm1, RegParm2, DataPath, compToActivate.CompanyID, compToActivate.Description,
                         compToActivate.UNCPath, compToActivate.ServerName, PastelPartnerProductID, false, Environment.MachineName.ToUpper());
                     }
-                    catch { }
+                    catch (Exception ex) { LogError(ex.ToString()); }
                 }
             }
             catch (Exception ex)
