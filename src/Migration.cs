@@ -68,7 +68,7 @@ namespace PastelV17Migration
 
                 return ReturnBaseNumber;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -182,7 +182,6 @@ namespace PastelV17Migration
             try
             {
                 short productID;
-                string serverName;
                 string regInfo;
 
                 if(File.Exists(Path.Combine(V14RegDir,"registration.dat")))
@@ -367,7 +366,7 @@ namespace PastelV17Migration
 
                 // The service expects the payload wrapped as {"migration":{...}}. Failures are
                 // only logged, so the caller never learns whether the update was recorded.
-                SendRequestJSON(callURL, "POST", "application/json; charset=utf-8", new { migration = (object)postData }, null, proxy);
+                SendRequestJSON(callURL, "POST", "application/json; charset=utf-8", new { migration = postData }, null, proxy);
             }
             catch (Exception ex)
             {
@@ -580,7 +579,7 @@ namespace PastelV17Migration
                 else
                     return proxyserver;
             }
-            catch (Exception ex) { return string.Empty; }
+            catch (Exception) { return string.Empty; }
         }
         #endregion
 
@@ -740,7 +739,7 @@ namespace PastelV17Migration
                 // An unmapped drive, or a failed WMI query, leaves the path unchanged.
                 return localPath;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return localPath;
             }
