@@ -93,7 +93,7 @@ namespace PastelV17Migration
                 // of throwing. The prefix check is the only way to tell a failure from a serial.
                 if (thisBaseNumber.StartsWith("Error"))
                 {
-                    return string.Format("{0}",thisBaseNumber);
+                    return thisBaseNumber;
                 }
 
                 // An empty serial leaves AuthCode empty. The XML is still written with an empty
@@ -103,7 +103,7 @@ namespace PastelV17Migration
 
                 if (AuthCode.StartsWith("Error"))
                 {
-                    return string.Format("{0}",AuthCode);
+                    return AuthCode;
                 }
 
                 Dictionary<string, string> dic = new Dictionary<string, string>();
@@ -572,7 +572,7 @@ namespace PastelV17Migration
             {
                 // Authority is host:port of the proxy, or of the target itself when the target is
                 // bypassed. If the target URI contains that authority, no proxy is reported.
-                string proxyserver = string.Format("{0}", WebRequest.DefaultWebProxy.GetProxy(new Uri(URI)).Authority);
+                string proxyserver = WebRequest.DefaultWebProxy.GetProxy(new Uri(URI)).Authority;
 
                 if (URI.Contains(proxyserver))
                     return string.Empty;
