@@ -27,12 +27,12 @@ namespace PastelV17Migration
         {
             try
             {
-                string ReturnBaseNumber = string.Empty;
+                string regInfo = string.Empty;
 
                 // A missing registration.dat throws here, so this method never gets the "file not
                 // found" result that GetV14BaseNumberFile builds for that case.
                 if (File.Exists(Path.Combine(RegDir, "registration.dat")))
-                    ReturnBaseNumber = GetV14BaseNumberFile(RegDir, PastelStyle, XmlFile);
+                    regInfo = GetV14BaseNumberFile(RegDir, PastelStyle, XmlFile);
                 else
                 {
                     throw new Exception("Registration.dat not found.");
@@ -41,15 +41,15 @@ namespace PastelV17Migration
                 // GetV14BaseNumberFile returns pipe-separated fields: 0 name, 1 pin, 2 auth code,
                 // 3 server, 5 customer number, 6 base number. A file with fewer than 7 fields
                 // throws IndexOutOfRangeException here.
-                string[] thisBaseNumber = ReturnBaseNumber.Split('|');
+                string[] regFields = regInfo.Split('|');
 
                 Dictionary<string, string> dic = new Dictionary<string, string>();
-                dic.Add("BaseNumber", thisBaseNumber[6]);
-                dic.Add("RegisteredName", thisBaseNumber[0]);
-                dic.Add("CustomerNumber", thisBaseNumber[5]);
-                dic.Add("PinCode", thisBaseNumber[1]);
-                dic.Add("AutoCode", thisBaseNumber[2]);
-                dic.Add("ServerName", thisBaseNumber[3]);
+                dic.Add("BaseNumber", regFields[6]);
+                dic.Add("RegisteredName", regFields[0]);
+                dic.Add("CustomerNumber", regFields[5]);
+                dic.Add("PinCode", regFields[1]);
+                dic.Add("AutoCode", regFields[2]);
+                dic.Add("ServerName", regFields[3]);
 
                 // A drive-letter path is mapped to its network share. For example, if "X:" is
                 // mapped to "\\srv\share", then "X:\Reg" becomes "\\srv\share\Reg". Replace swaps
@@ -66,7 +66,7 @@ namespace PastelV17Migration
                 dic.Add("RegistrationPath", RegDir);
                 CreateXMLFile(XmlFile, "RegInfo", dic);
 
-                return ReturnBaseNumber;
+                return regInfo;
             }
             catch (Exception)
             {
@@ -435,7 +435,7 @@ namespace PastelV17Migration
                 if (File.Exists(XmlFile))
                 {
                     XDocument doc = XDocument.Load(XmlFile);
-                    XElement regInfo = doc.Element("PastelAccounting");
+                    XElement root = doc.Element("PastelAccounting");
                     // This assumes an existing file has a PastelAccounting root; otherwise a null
                     // reference is caught below and an empty string is returned.
                     XElement proxy = doc.Element("PastelAccounting").Element("ProxyServer");
@@ -449,7 +449,7 @@ namespace PastelV17Migration
                     else
                     {
                         XElement thisElement = new XElement("ProxyServer", new XElement("User", ProxyUser), new XElement("Password", innoClass.PEnCode(ref ProxyPassword)));
-                        regInfo.Add(thisElement);
+                        root.Add(thisElement);
                     }
 
                     doc.Save(XmlFile);
@@ -587,14 +587,14 @@ namespace PastelV17Migration
 
         public string SelectPath(string StartRoot)
         {
-            FolderBrowserDialog path = new FolderBrowserDialog();
-            path.Description = "Select the network drive for Sage Pastel Accounting Version 17. This must be the path for the registration server.";
-            path.ShowNewFolderButton = false;
+            FolderBrowserDialog dialog = new FolderBrowserDialog();
+            dialog.Description = "Select the network drive for Sage Pastel Accounting Version 17. This must be the path for the registration server.";
+            dialog.ShowNewFolderButton = false;
 
-            var result = path.ShowDialog();
+            var result = dialog.ShowDialog();
 
             if (result == DialogResult.OK)
-                return path.SelectedPath;
+                return dialog.SelectedPath;
 
             return string.Empty;
         }
