@@ -438,7 +438,7 @@ namespace PastelV17Migration
                     XElement root = doc.Element("PastelAccounting");
                     // This assumes an existing file has a PastelAccounting root; otherwise a null
                     // reference is caught below and an empty string is returned.
-                    XElement proxy = doc.Element("PastelAccounting").Element("ProxyServer");
+                    XElement proxy = root.Element("ProxyServer");
 
                     if (proxy != null)
                     {
